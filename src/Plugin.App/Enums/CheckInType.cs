@@ -1,0 +1,11 @@
+namespace Plugin.App.Enums;
+
+/// <summary>
+/// Способ идентификации гостя в заказе
+/// </summary>
+public enum CheckInType
+{
+    Unknown,
+    Phone,
+    Card
+}

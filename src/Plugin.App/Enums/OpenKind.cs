@@ -1,0 +1,9 @@
+namespace Plugin.App.Enums;
+
+/// <summary>
+/// Способ открытия окна лояльности
+/// </summary>
+public enum OpenKind
+{
+    QuickCheckin
+}
