@@ -1,0 +1,9 @@
+namespace Plugin.App.Wpf.Views;
+
+/// <summary>
+/// Окно выбора модификатора
+/// </summary>
+public partial class ModifiersView
+{
+    public ModifiersView() => InitializeComponent();
+}
