@@ -6,6 +6,8 @@ using Autofac;
 using Clients.SailPlay;
 using JetBrains.Annotations;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Attributes;
@@ -37,7 +39,7 @@ public sealed class SailPlayPlugin : IFrontPlugin
         builder.RegisterInstance(notificationService);
         builder.RegisterInstance(operationService.GetDefaultCredentials());
         builder.RegisterInstance<ILogger>(new LoggerConfiguration().WriteTo.Console().CreateLogger());
-        builder.RegisterInstance<IAppCache>(new CachingService());
+        builder.RegisterInstance<IAppCache>(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions()))));
         builder.RegisterInstance(new RemoteConfigurationService<SailPlayPluginConfig>(
             Path.Combine(Path.GetDirectoryName(typeof(SailPlayPlugin).Assembly.Location), ConfigFileName)));
         builder.RegisterType<SailPlayClient>().AsImplementedInterfaces().SingleInstance();
