@@ -16,8 +16,8 @@ using Resto.Front.Api.Host;
 using Product = Resto.Front.Api.Host.Product;
 
 var host = new FrontHost { Keypad = question => { Console.WriteLine($"{question}:"); return Console.ReadLine(); } };
-host.Users.Add(new User("Кассир", "1234"));
-host.Users.Add(new User("Администратор", "1111", "ADMIN"));
+host.Users.Add(new User("1234"));
+host.Users.Add(new User("1111", "ADMIN"));
 host.PaymentTypes.AddRange(new[] { new PaymentType("Наличные"), new PaymentType("SailPlay баллы"), new PaymentType("SailPlay скидка") });
 host.Products.AddRange(new[]
 {

@@ -127,7 +127,6 @@ namespace Clients.SailPlay.ResponceContent
 
     public class PurchaseResponceContent : ResponceContentBase
     {
-        public decimal AccruedPoints { get; set; }
     }
 
     public class DeletedPurchaseResponceContent : ResponceContentBase

@@ -75,7 +75,7 @@ namespace Clients.SailPlay
             Purchases[number] = purchase;
             if (user != null)
                 user.Points += purchase.Accrued - purchase.WrittenOff;
-            return new PurchaseResponceContent { Status = ResponceStatus.Success, AccruedPoints = purchase.Accrued };
+            return new PurchaseResponceContent { Status = ResponceStatus.Success };
         }
 
         /// <summary>Undoes the purchase: the guest gets the points paid back and loses the accrued ones.</summary>

@@ -40,7 +40,6 @@ namespace Plugin.Sdk.Wpf.Controls
 {
     public enum StatusPanelState
     {
-        Info,
         Success,
         Warning
     }

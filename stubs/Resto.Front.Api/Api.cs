@@ -167,6 +167,5 @@ namespace Resto.Front.Api.Editors.Stubs
     /// <summary>An order item that exists once the session is submitted.</summary>
     public interface IOrderProductItemStub
     {
-        Guid Id { get; }
     }
 }

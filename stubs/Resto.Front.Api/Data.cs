@@ -75,7 +75,6 @@ namespace Resto.Front.Api.Data.Orders
 
     public interface IOrderProductItem
     {
-        Guid Id { get; }
         IProduct Product { get; }
         decimal Amount { get; }
         decimal Sum { get; }
@@ -85,7 +84,6 @@ namespace Resto.Front.Api.Data.Orders
 
     public interface IOrderGuestItem
     {
-        string Name { get; }
     }
 
     public interface IPaymentItem
@@ -147,7 +145,6 @@ namespace Resto.Front.Api.Data.Security
 
     public interface IUser
     {
-        string Name { get; }
     }
 }
 

@@ -320,7 +320,7 @@ namespace Resto.Front.Api.Host
         public OrderStatus Status { get; internal set; }
         public decimal FullSum => ItemList.Sum(i => i.Sum);
         public decimal ResultSum => FullSum;
-        public bool WasPrepaid { get; set; }
+        public bool WasPrepaid => Status != OrderStatus.Closed && ProcessedPaymentsSum > 0;
         public decimal ProcessedPaymentsSum => PaymentItems.Where(p => p.Status == PaymentStatus.Processed).Sum(p => p.Sum);
         public IReadOnlyList<Guid> CustomerIds => Customers;
         public IReadOnlyList<IPaymentItem> Payments => PaymentItems;
@@ -338,7 +338,6 @@ namespace Resto.Front.Api.Host
 
     public sealed class Guest : IOrderGuestItem
     {
-        public string Name => "Гость 1";
     }
 
     public sealed class OrderItem : IOrderProductItem, IOrderProductItemStub
@@ -351,7 +350,6 @@ namespace Resto.Front.Api.Host
             Amount = amount;
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
         public IProduct Product { get; }
         public decimal Amount { get; }
         public decimal Sum => (Product.Price + ModifierList.Sum(m => m.Price)) * Amount;
@@ -422,14 +420,12 @@ namespace Resto.Front.Api.Host
 
     public sealed class User : IUser
     {
-        public User(string name, string pin, params string[] permissions)
+        public User(string pin, params string[] permissions)
         {
-            Name = name;
             Pin = pin;
             Permissions = permissions;
         }
 
-        public string Name { get; }
         public string Pin { get; }
         public string[] Permissions { get; }
     }

@@ -40,8 +40,8 @@ public abstract class PluginTest : IDisposable
 
     protected PluginTest()
     {
-        Host.Users.Add(new User("Кассир", "1234"));
-        Host.Users.Add(new User("Администратор", "1111", "ADMIN"));
+        Host.Users.Add(new User("1234"));
+        Host.Users.Add(new User("1111", "ADMIN"));
         Host.PaymentTypes.AddRange(new[] { Cash, new PaymentType("SailPlay баллы"), new PaymentType("SailPlay скидка") });
         Host.Products.AddRange(new[] { Coffee, new Product("Гость SailPlay", GuestProductSku, 0) });
         SailPlay.Users.Add(new UserData { Id = 1, Name = "Анна", Phone = Phone, Card = Card, Points = 500 });
