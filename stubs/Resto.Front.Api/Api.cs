@@ -75,10 +75,12 @@ namespace Resto.Front.Api
             return System.Reactive.Disposables.Disposable.Create(() => { lock (_handlers) _handlers.Remove(handler); });
         }
 
-        public IEnumerable<TResult> Raise(TArg arg)
+        public List<TResult> Raise(TArg arg)
         {
+            List<Func<TArg, TResult>> handlers;
             lock (_handlers)
-                return _handlers.ToList().Select(handler => handler(arg));
+                handlers = _handlers.ToList();
+            return handlers.Select(handler => handler(arg)).ToList();
         }
     }
 }

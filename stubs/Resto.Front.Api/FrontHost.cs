@@ -37,7 +37,7 @@ namespace Resto.Front.Api.Host
 
         public List<Product> Products { get; } = new();
         public List<PaymentType> PaymentTypes { get; } = new();
-        /// <summary>The first user works at the terminal; the plug-in acts under its name.</summary>
+        /// <summary>The first user works at the terminal; the plug-in acts under that user.</summary>
         public List<User> Users { get; } = new();
         /// <summary>What the host shows to the cashier.</summary>
         public ConcurrentQueue<string> Messages { get; } = new();
@@ -62,7 +62,7 @@ namespace Resto.Front.Api.Host
 
         /// <summary>A barcode scanned on the order's edit screen; true when a plug-in handled it.</summary>
         public bool ScanBarcode(IOrder order, string barcode) =>
-            OrderEditBarcodeScanned.Raise((barcode, order, this, this)).ToList().Any(handled => handled);
+            OrderEditBarcodeScanned.Raise((barcode, order, this, this)).Any(handled => handled);
 
         public bool PressButton(string caption, IOrder order)
         {
@@ -96,7 +96,7 @@ namespace Resto.Front.Api.Host
             var lines = order.Items.Select(i => $"{i.Product.Name} {i.Comment} x{i.Amount} = {i.Sum}").ToList();
             lines.Add($"Итого: {order.ResultSum}");
             lines.AddRange(order.Payments.Select(p => $"{p.Type.Name}: {p.Sum}"));
-            lines.AddRange(BillChequePrinting.Raise(order.Id).ToList()
+            lines.AddRange(BillChequePrinting.Raise(order.Id)
                 .Where(cheque => cheque?.BeforeFooter != null)
                 .SelectMany(cheque => cheque.BeforeFooter.Elements())
                 .Select(e => $"{e.Attribute("left")?.Value} {e.Attribute("right")?.Value}".Trim()));
