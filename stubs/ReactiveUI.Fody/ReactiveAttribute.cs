@@ -1,4 +1,5 @@
-// Stand-in for ReactiveUI.Fody's [Reactive]: the marker only; without its weaver the property does not notify.
+// Stand-in for ReactiveUI.Fody's [Reactive]: the marker that this folder's weaver (ModuleWeaver.cs, run by Fody
+// when the plug-in builds) turns into a setter calling RaiseAndSetIfChanged, so the property notifies.
 using System;
 
 namespace ReactiveUI.Fody.Helpers
