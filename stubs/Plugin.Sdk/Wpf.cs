@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Subjects;
+using System.Text;
 using System.Windows;
 using Autofac;
 using FluentValidation;
@@ -106,7 +107,12 @@ namespace Plugin.Sdk.Wpf.Extensions
 
 namespace Plugin.Sdk.Wpf.ViewModels
 {
-    /// <summary>A plug-in window that shows the view of its router's current view model.</summary>
+    using Interfaces;
+
+    /// <summary>
+    /// A plug-in window that shows the view of its router's current view model and publishes what a
+    /// keyboard-wedge scanner types into it, up to Enter, on the container's IDialogNotifyService.
+    /// </summary>
     public class AppRouterScreen : IScreen
     {
         public AppRouterScreen()
@@ -119,6 +125,19 @@ namespace Plugin.Sdk.Wpf.ViewModels
                     view.ViewModel = viewModel;
                 View.Content = view;
             });
+
+            var scanned = new StringBuilder();
+            View.PreviewTextInput += (_, args) =>
+            {
+                if (args.Text != "\r")
+                {
+                    scanned.Append(args.Text);
+                    return;
+                }
+
+                ((IObserver<string>)PluginContext.Container.Resolve<IDialogNotifyService>().BarcodeScanned).OnNext(scanned.ToString());
+                scanned.Clear();
+            };
         }
 
         public RoutingState Router { get; } = new();
