@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Autofac;
 using Clients.SailPlay.Enums;
 using JetBrains.Annotations;
@@ -68,9 +69,7 @@ public sealed class ViewService : IViewService
     public void ShowActionChoiceDialog(IViewManager viewManager, IOperationService operationService, IOrder order)
     {
         Exception error = null;
-        var screen = CreateScreen();
-        Navigate(screen, new ActionChoiceViewModel(_scope, operationService, viewManager, order, ex => error = ex, screen));
-        screen.View.ShowDialog();
+        ShowWindow(screen => Navigate(screen, new ActionChoiceViewModel(_scope, operationService, viewManager, order, ex => error = ex, screen)));
 
         if (error != null)
             throw error;
@@ -86,9 +85,7 @@ public sealed class ViewService : IViewService
             return;
         }
 
-        var window = CreateScreen();
-        NavigateToLoyalty(window, viewManager, operationService, order);
-        window.View.ShowDialog();
+        ShowWindow(window => NavigateToLoyalty(window, viewManager, operationService, order));
     }
 
     public void NavigateToLoyalty(IScreen screen, IViewManager viewManager, IOperationService operationService, IOrder order) =>
@@ -174,20 +171,43 @@ public sealed class ViewService : IViewService
     /// </summary>
     public void ShowSailPlayConfigurator(IViewManager viewManager)
     {
-        var screen = CreateScreen();
-        Navigate(screen, new InputViewModel(screen, "Конфигурация SailPlay",
+        ShowWindow(screen => Navigate(screen, new InputViewModel(screen, "Конфигурация SailPlay",
             _configurationService.Get().ToJson(Formatting.Indented), json =>
             {
                 _configurationService.Save(JsonConvert.DeserializeObject<SailPlayPluginConfig>(json));
                 return "Конфигурация сохранена.";
-            }));
-        screen.View.ShowDialog();
+            })));
     }
 
     private static void Navigate(IScreen screen, IRoutableViewModel viewModel) =>
         screen.Router.Navigate.Execute(viewModel).Subscribe();
 
-    private static AppRouterScreen CreateScreen()
+    /// <summary>
+    /// Новое окно на своем STA-потоке: ждет его закрытия, исключение потока передает вызывающему
+    /// </summary>
+    private static void ShowWindow(Action<IScreen> navigate)
+    {
+        Exception error = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                ShowScreen(navigate);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+
+        if (error != null)
+            throw error;
+    }
+
+    private static void ShowScreen(Action<IScreen> navigate)
     {
         if (!_viewsRegistered)
         {
@@ -198,6 +218,8 @@ public sealed class ViewService : IViewService
             _viewsRegistered = true;
         }
 
-        return new AppRouterScreen();
+        var screen = new AppRouterScreen();
+        navigate(screen);
+        screen.View.ShowDialog();
     }
 }
