@@ -13,7 +13,7 @@ public class ModuleWeaver : BaseModuleWeaver
         var raiseAndSetIfChanged = ModuleDefinition.ImportReference(FindTypeDefinition("ReactiveUI.IReactiveObjectExtensions")
             .Methods.Single(method => method.Name == "RaiseAndSetIfChanged"));
 
-        foreach (var property in ModuleDefinition.GetTypes().SelectMany(type => type.Properties).ToList()
+        foreach (var property in ModuleDefinition.GetTypes().SelectMany(type => type.Properties)
                      .Where(property => property.CustomAttributes.Any(attribute =>
                          attribute.AttributeType.FullName == "ReactiveUI.Fody.Helpers.ReactiveAttribute")))
         {

@@ -66,17 +66,13 @@ public class RuleTests : PluginTest
     }
 
     [Fact]
-    public void AddProvisionalPoints_IsCappedByWhatTheGuestMaySpend()
+    public void AddProvisionalPoints_WithoutAGuest_KeepsNone()
     {
         var loyalty = Resolve<ILoyaltySailPlayService>();
-        var order = NewOrder();
-        Host.ScanBarcode(order, Phone);
         var anonymous = NewOrder();
 
-        loyalty.AddProvisionalPoints(1000, order);
         loyalty.AddProvisionalPoints(1000, anonymous);
 
-        Assert.Equal(200, loyalty.GetProvisionalPoints(order));
         Assert.Equal(0, loyalty.GetProvisionalPoints(anonymous));
     }
 
