@@ -284,7 +284,7 @@ public sealed class LoyaltySailPlayService : ILoyaltySailPlayService
             return null;
         }
 
-        if (result is null)
+        if (result.Data is null)
         {
             return null;
         }
