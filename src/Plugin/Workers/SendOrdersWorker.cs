@@ -82,7 +82,14 @@ namespace Plugin.App.Workers
 
                     foreach (var order in orders)
                     {
-                        SendOrder(settings, order);
+                        try
+                        {
+                            SendOrder(settings, order);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex, ex.Message);
+                        }
                     }
                 }
             }
