@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Clients.SailPlay;
 using Clients.SailPlay.Models;
 using Plugin.App.Interfaces;
 using Plugin.App.Wpf.ViewModels;
@@ -103,6 +104,12 @@ public class ScreenTests : PluginTest
 
         Assert.Equal(200, loyalty.PointsMax);
         Assert.Equal(200, shown);
+
+        SailPlayServer.Current = null;
+        Host.AddProduct(order, Coffee, 1);
+        loyalty.ApplyPointsCommand.Execute().Subscribe(_ => { }, _ => { });
+
+        Assert.Contains("Ошибка: Не удалось применить баллы.", Host.Messages);
     }
 
     [Fact]

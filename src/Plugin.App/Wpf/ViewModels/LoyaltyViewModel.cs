@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
@@ -53,6 +54,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel
             loyaltyService.AddProvisionalPoints(Points, order);
             Points = loyaltyService.GetProvisionalPoints(order);
         });
+        ApplyPointsCommand.ThrownExceptions.Subscribe(_ => operationService.AddErrorMessage("Не удалось применить баллы."));
         ToPayCommand = ReactiveCommand.Create(() => { (HostScreen as AppRouterScreen)?.View.Close(); });
     }
 
