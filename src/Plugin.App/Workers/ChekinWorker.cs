@@ -28,12 +28,12 @@ namespace Plugin.App.Workers
         /// <summary>
         /// Артикул блюда, которое будет отображено в заказе, как номер карты\телефон, приложенный к заказу.
         /// </summary>
-        private const string _artickle = "13579024680135790123";
+        private const string _article = "13579024680135790123";
 
         /// <summary>
         /// Ключ доп. данных, в котором будет храниться отсканированный ранее номер телефона\карты.
         /// </summary>
-        private const string _chekinScannedValueKey = "lorneno.iikowaiter.checkinscannedvalue";
+        private const string _checkinScannedValueKey = "lorneno.iikowaiter.checkinscannedvalue";
 
         private readonly string _rangeCountCharCardNumber;
         private readonly ICredentials _credentials;
@@ -54,7 +54,7 @@ namespace Plugin.App.Workers
             IOrderUserService orderUserService,
             IOrderProductCommentService orderProductCommentService,
             RemoteConfigurationService<SailPlayPluginConfig> configurationService)
-            : base("SendOrdersWorker", TimeSpan.FromSeconds(10), false, logger)
+            : base(nameof(ChekinWorker), TimeSpan.FromSeconds(10), false, logger)
         {
             _credentials = credentials;
             _validateService = validateService;
@@ -83,7 +83,7 @@ namespace Plugin.App.Workers
                                                 .Where(o => o.Status == OrderStatus.New)
                                                 .Where(
                                                         o => o.Items != null &&
-                                                        !o.Items.GetProducts().Any(p => p.Sku == _artickle));
+                                                        !o.Items.GetProducts().Any(p => p.Sku == _article));
 
                 TryAddCommentByOrderExternalData(orders);
             }
@@ -104,21 +104,21 @@ namespace Plugin.App.Workers
                     // получаем текущий заказ для последующих изменений.
                     var order = OperationService.GetOrderById(item.Id);
                     // проверяем содержится ли валидный номер телефона или карты в дополнительных данных заказа.
-                    var emailOrPhonenumber = OperationService.TryGetOrderExternalDataByKey(order, _chekinScannedValueKey);
+                    var cardOrPhoneNumber = OperationService.TryGetOrderExternalDataByKey(order, _checkinScannedValueKey);
 
                     UserData userData = null;
-                    if (!string.IsNullOrEmpty(emailOrPhonenumber))
+                    if (!string.IsNullOrEmpty(cardOrPhoneNumber))
                     {
                         CheckInType checkInType;
 
-                        if (PhoneValidate(emailOrPhonenumber))
+                        if (PhoneValidate(cardOrPhoneNumber))
                         {
-                            userData = _sailPlayUserService.GetUserDataByPhone(emailOrPhonenumber);
+                            userData = _sailPlayUserService.GetUserDataByPhone(cardOrPhoneNumber);
                             checkInType = CheckInType.Phone;
                         }
-                        else if (CardValidate(emailOrPhonenumber))
+                        else if (CardValidate(cardOrPhoneNumber))
                         {
-                            userData = _sailPlayUserService.GetUserData(emailOrPhonenumber);
+                            userData = _sailPlayUserService.GetUserData(cardOrPhoneNumber);
                             checkInType = CheckInType.Card;
                         }
                         else
@@ -126,7 +126,7 @@ namespace Plugin.App.Workers
                             continue;
                         }
 
-                        if (userData != null && userData != null && userData.Status == Clients.SailPlay.Enums.ResponceStatus.Ok)
+                        if (userData != null && userData.Status == Clients.SailPlay.Enums.ResponceStatus.Ok)
                         {
                             var orderUserData = _orderUserService.GetUserData(order, false);
 
@@ -143,8 +143,8 @@ namespace Plugin.App.Workers
                                 // т.к в методе выше _order был внутри помечен как недейсвительный - нужно обновить.
                                 order = OperationService.GetOrderById(order.Id);
 
-                                // удаляем доп.данные, с ключом _chekinScannedValueKey т.к. они больше не нужны.
-                                OperationService.DeleteOrderExternalData(_chekinScannedValueKey, order, _credentials);
+                                // удаляем доп.данные, с ключом _checkinScannedValueKey т.к. они больше не нужны.
+                                OperationService.DeleteOrderExternalData(_checkinScannedValueKey, order, _credentials);
                             }
                             result = true;
                         }
