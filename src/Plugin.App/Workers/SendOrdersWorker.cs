@@ -188,7 +188,7 @@ namespace Plugin.App.Workers
 
         private string GetSentKey(Guid orderId)
         {
-            return $"{"CheckSent"}-{orderId}";
+            return $"CheckSent-{orderId}";
         }
     }
 }
