@@ -148,8 +148,8 @@ public sealed class LoyaltySailPlayService : ILoyaltySailPlayService
         order = operationService.GetOrderById(order.Id);
         if (_paymentService.GetDiscountCount(order) > 0)
         {
-            IPaymentType pointsType = _paymentService.GetDiscountPaymentType();
-            IPaymentItem? payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
+            IPaymentType discountType = _paymentService.GetDiscountPaymentType();
+            IPaymentItem? payment = order.Payments.First(item => item.Type.Id == discountType.Id);
             operationService.DeletePaymentItem(payment, order, _credentials);
         }
 
