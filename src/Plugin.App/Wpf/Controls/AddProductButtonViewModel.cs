@@ -50,8 +50,8 @@ namespace Plugin.App.Wpf.Controls
 
         private void Action()
         {
-            var appService = Product.Screen as AppRouterScreen;
-            appService?.View.Dispatcher.Invoke(AddOrderItem);
+            var screen = Product.Screen as AppRouterScreen;
+            screen?.View.Dispatcher.Invoke(AddOrderItem);
         }
 
         private void AddOrderItem()
